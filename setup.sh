@@ -5,13 +5,14 @@
 set -eu
 cd "$(dirname "$0")"
 db=${1:-azuresync}
-pg_ctlcluster 15 main start 2>/dev/null || true
+pg_ctlcluster 15 main start >/dev/null 2>&1 || true
 su postgres -c "psql -qc \"create role azuresync login password 'azuresync'\"" 2>/dev/null || true
 su postgres -c "dropdb --if-exists $db && createdb -O azuresync $db"
 export PGPASSWORD=azuresync
 sql() { psql -q -v ON_ERROR_STOP=1 -h 127.0.0.1 -U azuresync -d "$db" "$@"; }
 sql -f src/schema.sql
-sql -v thumbprint="$(bash stubs/make-cert.sh)" <<'SQL'
+thumbprint=$(bash stubs/make-cert.sh)
+sql -v thumbprint="$thumbprint" <<'SQL'
 insert into configuration (key, value) values ('AzureSigningCertificate', :'thumbprint');
 SQL
 if [ "${2:-}" = --example ]; then
