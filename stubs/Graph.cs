@@ -147,17 +147,19 @@ namespace Microsoft.Graph
         public QueryRequestBuilder<DirectoryObject> MemberOf => Link("memberOf", typeof(Group),
             directory => directory.Objects("groups").Where(g => DirectoryFile.Ids(g["members"]).Contains(id)));
 
-        public QueryRequestBuilder<DirectoryObject> Members => Users("members");
+        public QueryRequestBuilder<DirectoryObject> Members => Listed("members");
 
-        public QueryRequestBuilder<DirectoryObject> Owners => Users("owners");
+        public QueryRequestBuilder<DirectoryObject> Owners => Listed("owners");
 
         /// <summary>
-        /// The users whose ids this object lists under the name link.
+        /// The users and groups whose ids this object lists under the name link; a group comes marked by
+        /// its @odata.type.
         /// </summary>
-        private QueryRequestBuilder<DirectoryObject> Users(string link) => Link(link, typeof(User), directory =>
+        private QueryRequestBuilder<DirectoryObject> Listed(string link) => Link(link, typeof(User), directory =>
         {
             var ids = DirectoryFile.Ids(directory.Find(collection, id)[link]);
-            return directory.Objects("users").Where(u => ids.Contains((string)u["id"]));
+            return directory.Objects("users").Concat(directory.Objects("groups").Select(g => new JObject(g) { ["@odata.type"] = DirectoryFile.GroupType }))
+                .Where(o => ids.Contains((string)o["id"]));
         });
 
         private QueryRequestBuilder<DirectoryObject> Link(string link, Type itemType, Func<DirectoryFile, IEnumerable<JObject>> query) =>
@@ -296,16 +298,19 @@ namespace Microsoft.Graph
         public JObject Find(string collection, string id) =>
             Objects(collection).FirstOrDefault(o => (string)o["id"] == id) ?? throw new HttpRequestException($"404 Not Found: {collection}/{id}");
 
+        public const string GroupType = "#microsoft.graph.group";
+
         public static HashSet<string> Ids(JToken list) => new HashSet<string>(list?.Values<string>() ?? Enumerable.Empty<string>());
 
         /// <summary>
-        /// The object as type, with only the selected properties, its id and its annotations.
+        /// The object as type (as Group where its @odata.type says so), with only the selected properties,
+        /// its id and its annotations.
         /// </summary>
         public static DirectoryObject ToObject(JObject item, Type type, string select)
         {
             var names = select?.Split(',');
             return (DirectoryObject)new JObject(item.Properties().Where(p => names == null || p.Name == "id" || p.Name.Contains("@")
-                || names.Contains(p.Name, StringComparer.OrdinalIgnoreCase))).ToObject(type);
+                || names.Contains(p.Name, StringComparer.OrdinalIgnoreCase))).ToObject((string)item["@odata.type"] == GroupType ? typeof(Group) : type);
         }
 
         /// <summary>
