@@ -183,7 +183,7 @@ namespace AzureSyncUsersJob
                                                 BOUser.AssignRole((int)veldabexUserLogon, assignedHighestRoleId);
                                                 log.DebugFormat("User '{0}' removed from role '{1}', keep in role {2}", veldabexUserLogon, userRow["SecurityID"], assignedHighestRoleId);
                                             }
-                                            else
+                                            else if (assignedGroups != null)
                                             {
                                                 // user has no role, set status to resign
                                                 SetUserStatus((int)veldabexUserLogon, AppUser.UserStatus.resign, mandator.ScriptUser);
@@ -222,7 +222,7 @@ namespace AzureSyncUsersJob
                     {
                         //gets all users of the selected SG
                         List<DirectoryObject> azureUsers = GetGroupMembers(graphClient, roleGroup, azureUserPropertyList);
-                        foreach (var azureObject in azureUsers)
+                        foreach (var azureObject in azureUsers.OfType<User>())
                         {
                             User azureUser = (User)azureObject;
                             SaveAzureUser(mandator, azureUser, claimMappping, countryMapping);
@@ -358,11 +358,11 @@ namespace AzureSyncUsersJob
 
                     Type azureModelType = user.GetType();
                     Type azureModelBaseType = user.BusinessContact.GetType();
-                    user.AzureId = new Guid(azureUser.Id);
                     // This snapshot is taken after loading and before mapping. The save below runs
                     // only when the mapped values differ from it, so unchanged users cause no
                     // write.
                     UserModel userCompare = DeepCopy.Clone(user);
+                    user.AzureId = new Guid(azureUser.Id);
 
                     foreach (var claimKey in claimsMapping.Keys)
                     {
@@ -435,7 +435,7 @@ namespace AzureSyncUsersJob
             }
             catch (Exception ex)
             {
-                log.Error(string.Format("Error in ImportAzureUser for mandatorId = {0} and user {1}", mandator.Id, azureUser.UserPrincipalName), ex);
+                log.Error(string.Format("Error in ImportAzureUser for mandatorId = {0} and user {1}", mandator.Id, azureUser?.UserPrincipalName), ex);
             }
         }
 
@@ -525,7 +525,14 @@ namespace AzureSyncUsersJob
             {
                 groups = Task.Run(async () =>
                 {
-                    return (await graphClient.Users[id.ToString()].MemberOf.Request().GetAsync()).ToList();
+                    var groupsPage = await graphClient.Users[id.ToString()].MemberOf.Request().GetAsync();
+                    var groupsList = groupsPage.CurrentPage.ToList();
+                    while (groupsPage.NextPageRequest != null)
+                    {
+                        groupsPage = await groupsPage.NextPageRequest.GetAsync();
+                        groupsList.AddRange(groupsPage.CurrentPage.ToList());
+                    }
+                    return groupsList;
                 }).Result;
             }
             catch (Exception ex)

@@ -31,8 +31,7 @@ namespace AzureSyncUsersJob.Tests
         {
             ["users"] = new JArray(AzureUser(1, "anna"), AzureUser(2, "ben"), AzureUser(3, "carla")),
             ["groups"] = new JArray(
-                new JObject { ["id"] = Id(10), ["displayName"] = "Users", ["members"] = new JArray(Id(1), Id(2), Id(3)) },
-                new JObject { ["id"] = Id(20), ["displayName"] = "Admins", ["members"] = new JArray(Id(1)) })
+                AzureGroup(10, "Users", 1, 2, 3), AzureGroup(20, "Admins", 1))
         };
 
         public SyncTests()
@@ -61,7 +60,9 @@ namespace AzureSyncUsersJob.Tests
         [Fact]
         public void FirstRunImportsMappedUsersAndLinksAnExistingLogon()
         {
-            Database.Execute("insert into users (mandatorid, logon) values (@p0, 'ben@example.com')", MandatorId);
+            // ben's values already match the directory's, so only his Azure id is new.
+            Database.Execute("with ben as (insert into users (mandatorid, logon, firstname, city, country, phone) values (@p0, 'ben@example.com', 'Ben', 'Berlin', 'DE', '+49 2') returning id) "
+                + "insert into userorganisationunit select id, @p1, 0 from ben", MandatorId, DefaultUnit);
 
             RunJob();
 
@@ -79,6 +80,10 @@ namespace AzureSyncUsersJob.Tests
         public void FirstRunGivesTheHighestMappedRoleAndLowersNone()
         {
             Database.Execute("insert into users (mandatorid, logon, securityid) values (@p0, 'ben@example.com', 30)", MandatorId);
+            // A group among the members of "Users" is no user to import.
+            ((JArray)directory["groups"]).Add(AzureGroup(30, "Team", 1));
+            ((JArray)directory["groups"][0]["members"]).Add(Id(30));
+            WriteDirectory();
 
             RunJob();
 
@@ -113,14 +118,18 @@ namespace AzureSyncUsersJob.Tests
         public void DeltaRunRaisesAddedMembersAndRecomputesRemovedOnes()
         {
             RunJob();
-            directory["groups"][0]["members"] = new JArray(Id(1), Id(2));
+            directory["groups"][0]["members"] = new JArray(Id(1), Id(2), Id(30));
             directory["groups"][1]["members"] = new JArray(Id(2));
+            // anna's groups fill more than one page, "Users" being on the second; the added group "Team" is no user.
+            ((JArray)directory["groups"]).AddFirst(AzureGroup(31, "Staff", 1));
+            ((JArray)directory["groups"]).AddFirst(AzureGroup(30, "Team", 1));
             WriteDirectory();
 
             RunJob();
 
             Assert.Equal(20, Row("ben")["securityid"]);
             Assert.Equal(10, Row("anna")["securityid"]);
+            Assert.Equal((int)AppUser.UserStatus.active, Row("anna")["userstatus"]);
             Assert.Equal((int)AppUser.UserStatus.resign, Row("carla")["userstatus"]);
         }
 
@@ -204,6 +213,11 @@ namespace AzureSyncUsersJob.Tests
         {
             ["id"] = Id(number), ["userPrincipalName"] = name + "@example.com", ["givenName"] = char.ToUpper(name[0]) + name.Substring(1),
             ["city"] = "Berlin", ["country"] = "Germany", ["businessPhones"] = new JArray("+49 " + number, "+49 0")
+        };
+
+        private static JObject AzureGroup(int number, string name, params int[] members) => new JObject
+        {
+            ["id"] = Id(number), ["displayName"] = name, ["members"] = new JArray(members.Select(Id))
         };
 
         private static void AddMandator(Guid id, bool active, string appId)
