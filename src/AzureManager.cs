@@ -13,8 +13,6 @@ using Microsoft.Graph;
 
 using Microsoft.IdentityModel.Clients.ActiveDirectory;
 
-using System.Net.Http;
-
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
