@@ -220,9 +220,8 @@ namespace AzureSyncUsersJob
                     {
                         //gets all users of the selected SG
                         List<DirectoryObject> azureUsers = GetGroupMembers(graphClient, roleGroup, azureUserPropertyList);
-                        foreach (var azureObject in azureUsers.OfType<User>())
+                        foreach (var azureUser in azureUsers.OfType<User>())
                         {
-                            User azureUser = (User)azureObject;
                             SaveAzureUser(mandator, azureUser, claimMappping, countryMapping);
 
                             var logon = BOUser.GetUserIdByExternalId(azureUser.Id.GetGuidNullable());
@@ -285,7 +284,7 @@ namespace AzureSyncUsersJob
 
                 if (azureRoleId > currentVeldabexRoleId)
                 {
-                    BOUser.AssignRole((int)userId, azureRoleId);
+                    BOUser.AssignRole(userId, azureRoleId);
                     log.DebugFormat("Role '{0}' assigned to user '{1}'", azureRoleId, userId);
                 }
             }
