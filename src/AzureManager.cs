@@ -84,10 +84,10 @@ namespace AzureSyncUsersJob
                 // "id" is always selected, because users are matched to local records by their
                 // Azure id.
                 var azureUserPropertyList = "id";
-                var claimMappping = new Dictionary<string, string>();
+                var claimMapping = new Dictionary<string, string>();
                 foreach (XElement claimMappingElement in azureSyncConfig.Root.Elements(ClaimMappingTag))
                 {
-                    claimMappping.Add(claimMappingElement.Attribute(VeldabexClaimAttribute).Value,
+                    claimMapping.Add(claimMappingElement.Attribute(VeldabexClaimAttribute).Value,
                         claimMappingElement.Attribute(AzureClaimAttribute).Value);
                     var azureClaimValue = claimMappingElement.Attribute(AzureClaimAttribute).Value;
                     // Graph $select expects camelCase property names, so only the first character
@@ -116,7 +116,7 @@ namespace AzureSyncUsersJob
                 //synchronizes users
                 foreach (var user in users)
                 {
-                    SaveAzureUser(mandator, user, claimMappping, countryMapping);
+                    SaveAzureUser(mandator, user, claimMapping, countryMapping);
                 }
 
                 // This check must run before GetGroups, because GetGroupsAsync overwrites the
@@ -193,7 +193,7 @@ namespace AzureSyncUsersJob
                                 else
                                 {
                                     User azureUser = GetUser(graphClient, (Guid)azureUserId, azureUserPropertyList);
-                                    SaveAzureUser(mandator, azureUser, claimMappping, countryMapping);
+                                    SaveAzureUser(mandator, azureUser, claimMapping, countryMapping);
                                     if (veldabexUserLogon == null)
                                     {
                                         veldabexUserLogon = BOUser.GetUserIdByExternalId(azureUserId);
@@ -222,7 +222,7 @@ namespace AzureSyncUsersJob
                         List<DirectoryObject> azureUsers = GetGroupMembers(graphClient, roleGroup, azureUserPropertyList);
                         foreach (var azureUser in azureUsers.OfType<User>())
                         {
-                            SaveAzureUser(mandator, azureUser, claimMappping, countryMapping);
+                            SaveAzureUser(mandator, azureUser, claimMapping, countryMapping);
 
                             var logon = BOUser.GetUserIdByExternalId(azureUser.Id.GetGuidNullable());
                             if (logon != null)
