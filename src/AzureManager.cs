@@ -149,8 +149,7 @@ namespace AzureSyncUsersJob
                         {
                             var azureUserId = deltaGroupMembers.GetValue("id").GetGuidNullable();
                             // The lookup happens before SaveAzureUser may create the user, so it
-                            // can be null for a new member. It is repeated at line 178 after the
-                            // save.
+                            // can be null for a new member. It is repeated below, after the save.
                             var veldabexUserLogon = BOUser.GetUserIdByExternalId(azureUserId);
                             if (azureUserId != null)
                             {
